@@ -126,27 +126,29 @@ namespace obsidian_panel_launcher
             // Runs on the worker thread, so the UI stays responsive while the tool runs. The
             // process is started here, not in Execute, so that output reading begins on the same
             // thread that waits for exit.
-            process.Start();
-            process.BeginOutputReadLine();
-            process.WaitForExit();
-            string result = output_buffer.Trim();
             try
             {
+                process.Start();
+                process.BeginOutputReadLine();
+                process.WaitForExit();
+                process.Dispose();
+                string result = output_buffer.Trim();
+                output_buffer = "";
                 // The tool's output is expected as "<action> <message>", for example "status
-                // running" splits into action "status" and message "running". Output with fewer
-                // than two space-separated tokens throws here, so the dialog is shown and
-                // output_buffer is not cleared.
+                // running" splits into action "status" and message "running". A tool that fails to
+                // start, or output with fewer than two space-separated tokens, throws here, so the
+                // dialog is shown and then the status read failure, with Refresh enabled.
                 string[] tokens = result.Split(' ');
                 string action = tokens[0];
                 string msg = tokens[1];
-                // HandleResult only maps "status", "start" and "stop". Any other action leaves the
-                // window in its current state.
+                // HandleResult maps "status", "start" and "stop". Any other action is shown as a
+                // status read failure.
                 HandleResult(action, msg);
-                output_buffer = "";
             }
             catch (Exception err)
             {
                 ShowDialog(err.ToString());
+                SetStatus(5);
             }
 
         }
@@ -200,6 +202,10 @@ namespace obsidian_panel_launcher
                 {
                     SetStatus(7);
                 }
+            }
+            else
+            {
+                SetStatus(5);
             }
 
         }
