@@ -257,7 +257,14 @@ namespace obsidian_panel_launcher
 
         private void open_data_dir(object sender, RoutedEventArgs e)
         {
-            Process.Start(data_dir);
+            try
+            {
+                Process.Start(data_dir);
+            }
+            catch (Exception err)
+            {
+                ShowDialog(err.ToString());
+            }
         }
 
         private void open_config_file(object sender, RoutedEventArgs e)
