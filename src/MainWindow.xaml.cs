@@ -104,7 +104,7 @@ namespace obsidian_panel_launcher
 
                     WorkingDirectory = cwd,
                     FileName = "cmd",
-                    Arguments = @"/c " + cmd + " " + arguments,
+                    Arguments = @"/c """ + cmd + @""" " + arguments + '"',
                     Verb = "runas"
                 };
                 System.Diagnostics.Process.Start(startInfo);
