@@ -67,8 +67,8 @@ namespace obsidian_panel_launcher
         {
             try
             {
-                process = new System.Diagnostics.Process();
-                var startInfo = new System.Diagnostics.ProcessStartInfo()
+                process = new Process();
+                var startInfo = new ProcessStartInfo()
                 {
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
@@ -99,7 +99,7 @@ namespace obsidian_panel_launcher
         {
             try
             {
-                var startInfo = new System.Diagnostics.ProcessStartInfo()
+                var startInfo = new ProcessStartInfo()
                 {
 
                     WorkingDirectory = cwd,
@@ -107,7 +107,7 @@ namespace obsidian_panel_launcher
                     Arguments = @"/c """ + cmd + @""" " + arguments + '"',
                     Verb = "runas"
                 };
-                System.Diagnostics.Process.Start(startInfo);
+                Process.Start(startInfo);
             }
             catch (Exception err)
             {
@@ -284,7 +284,7 @@ namespace obsidian_panel_launcher
             {
                 try
                 {
-                    string launcher_path = System.Reflection.Assembly.GetExecutingAssembly().Location;
+                    string launcher_path = Assembly.GetExecutingAssembly().Location;
                     string path = openFileDialog1.FileName;
                     string caption = "更新提示";
                     string message = "上传的文件名为： " + path + "\r\n" +
